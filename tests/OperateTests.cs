@@ -205,14 +205,14 @@ namespace Serial.Tests
             string[] sent = { "GETVERSION ", "LOADFILE a.ezd ", @"SETVAR N1 two\ words ", @"SETVAR N2 \ " };
             using (SerialPort ssp = new SerialPort())
             {
-                foreach (bool state in new[] { false, true })
+                foreach (bool startMarking in new[] { false, true })
                 {
                     //串口关闭时：先检测串口，打开后下发
                     ssp.Close();
-                    Assert.Null(Message(() => operate.Send_Data(ssp, "a.ezd", state, lab, btn)));
+                    Assert.Null(Message(() => operate.Send_Data(ssp, "a.ezd", startMarking, lab, btn)));
                     Assert.True(ssp.IsOpen);
                     //串口已打开时
-                    Assert.Null(Message(() => operate.Send_Data(ssp, "a.ezd", state, lab, btn)));
+                    Assert.Null(Message(() => operate.Send_Data(ssp, "a.ezd", startMarking, lab, btn)));
                 }
             }
             AssertUntouched();

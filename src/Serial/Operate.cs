@@ -18,46 +18,46 @@ namespace Serial
         /// <summary>
         /// 检测串口
         /// </summary>
-         public void Detection_serial(SerialPort CK,bool flag,Label Lab,Button Btn)
+         public void Detection_serial(SerialPort CK,bool keepOpen,Label Lab,Button Btn)
          {
            
-             string[] str = GetPortNames();
-             if (str.Length > 0)
+             string[] portNames = GetPortNames();
+             if (portNames.Length > 0)
              {
-                 int flag_1 = 0;
+                 int matches = 0;
 
-                 string stri = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingSerial");
-                 for (int i = 0; i < str.Length; i++)
+                 string savedPort = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingSerial");
+                 for (int i = 0; i < portNames.Length; i++)
                  {
-                     if (str[i].ToString() == stri)
+                     if (portNames[i].ToString() == savedPort)
                      {
-                         flag_1++;
+                         matches++;
                      }
                  }
 
                  //不为0时说明SP.xml配置的串口在主机存在
-                 if (flag_1 != 0)
+                 if (matches != 0)
                  {
-                     string j = "";
-                     string k = "";
-                     string y = "";
-                     string u = "";
-                     string us = "";
+                     string portName = "";
+                     string baudRate = "";
+                     string parity = "";
+                     string dataBits = "";
+                     string stopBits = "";
 
-                     j = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingSerial");      //xml串口
-                     k = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingRate");       //xml波特率
-                     y = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingVerify");       //xml验证符
-                     u = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingData");     //xml数据位
-                     us = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingStop");     //xml停止位
+                     portName = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingSerial");      //xml串口
+                     baudRate = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingRate");       //xml波特率
+                     parity = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingVerify");       //xml验证符
+                     dataBits = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingData");     //xml数据位
+                     stopBits = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingStop");     //xml停止位
                      //判断这五个值是否为空
-                     if (j != "" && k != "" && y != "" && u != "" && us != "")
+                     if (portName != "" && baudRate != "" && parity != "" && dataBits != "" && stopBits != "")
                      {
                          CK.Close();
-                         CK.PortName = j;
-                         CK.BaudRate = Int32.Parse(k);
-                         CK.Parity = (Parity)Enum.Parse(typeof(Parity), y);
-                         CK.DataBits = Int32.Parse(u);
-                         CK.StopBits = (StopBits)Enum.Parse(typeof(StopBits), us);
+                         CK.PortName = portName;
+                         CK.BaudRate = Int32.Parse(baudRate);
+                         CK.Parity = (Parity)Enum.Parse(typeof(Parity), parity);
+                         CK.DataBits = Int32.Parse(dataBits);
+                         CK.StopBits = (StopBits)Enum.Parse(typeof(StopBits), stopBits);
 
                          //加异常捕捉，如果串口被占用就报错
                          try
@@ -93,7 +93,7 @@ namespace Serial
                               return ;
                           }
 
-                         if (!flag)
+                         if (!keepOpen)
                          {
                              CK.Close();
                          }
@@ -127,17 +127,17 @@ namespace Serial
         /// </summary>
         public string Manage_Serial(SerialPort Mck,string PN)
         {
-            int flag=0;
-            string[] str = GetPortNames();
-                  for (int i = 0; i < str.Length; i++)
+            int matches=0;
+            string[] portNames = GetPortNames();
+                  for (int i = 0; i < portNames.Length; i++)
                   {
-                      if (str[i].ToString() == PN)
+                      if (portNames[i].ToString() == PN)
                       {
-                          flag++;
+                          matches++;
                       }
                   }
                   //不为0时说明指定的串口在主机存在
-                  if (flag != 0)
+                  if (matches != 0)
                   {
                       
 
@@ -181,7 +181,7 @@ namespace Serial
         /// <summary>
         /// 打标下发数据
         /// </summary>
-        public void Send_Data(SerialPort Ssp,string FileName,bool state,Label Lab,Button Btn)
+        public void Send_Data(SerialPort Ssp,string FileName,bool startMarking,Label Lab,Button Btn)
         {
             string path = "";
             if (Ssp.IsOpen)
@@ -225,7 +225,7 @@ namespace Serial
                     }
                 }
                 
-                if (state)
+                if (startMarking)
                 {
                     Ssp.Write("RUN \n");         //开始执行标刻动作
                 }
@@ -259,7 +259,7 @@ namespace Serial
                         }
                     }
 
-                    if (state)
+                    if (startMarking)
                     {
                         Ssp.Write("RUN \n");         //开始执行标刻动作
                     }
