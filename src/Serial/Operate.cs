@@ -29,7 +29,7 @@ namespace Serial
                  string savedPort = XML.GetAppSettingValue(Function.getImgPath("SP.xml", true), "MarkingSerial");
                  for (int i = 0; i < portNames.Length; i++)
                  {
-                     if (portNames[i].ToString() == savedPort)
+                     if (portNames[i] == savedPort)
                      {
                          matches++;
                      }
@@ -80,7 +80,7 @@ namespace Serial
                          CK.ReadTimeout =1000;
                          try
                          {
-                             string strV = CK.ReadTo(" ");
+                             CK.ReadTo(" ");
 
                          }
                          catch
@@ -131,7 +131,7 @@ namespace Serial
             string[] portNames = GetPortNames();
                   for (int i = 0; i < portNames.Length; i++)
                   {
-                      if (portNames[i].ToString() == PN)
+                      if (portNames[i] == PN)
                       {
                           matches++;
                       }
@@ -183,14 +183,13 @@ namespace Serial
         /// </summary>
         public void Send_Data(SerialPort Ssp,string FileName,bool startMarking,Label Lab,Button Btn)
         {
-            string path = "";
             if (Ssp.IsOpen)
             {
                 Ssp.Write("GETVERSION \n");      //检查程序固件版本
                 Ssp.ReadTimeout = 1000;
                 try
                 {
-                    string strV = Ssp.ReadTo(" ");
+                    Ssp.ReadTo(" ");
                 }
                 catch
                 {
